@@ -46,7 +46,7 @@ class Program
         ErrorLog.Log("checking for .net 9 hosting bundle");
         if (!HostingBundleChecker.IsDotNet9HostingBundleInstalled())
         {
-            DotNetHostingInstaller.DownloadAndInstallHostingBundle(AppContext.BaseDirectory);
+            DotNetHostingInstaller.DownloadAndInstallHostingBundle(AppContext.BaseDirectory, Environment.GetEnvironmentVariable("WSMCORE_HOSTING_BUNDLE_URL"));
         }
     }
 
@@ -121,6 +121,11 @@ class Program
             }
 
             string latestURL = $"https://releases.example/latest/{releaseType}/WSM.zip";
+            string releasesUrl = Environment.GetEnvironmentVariable("WSMCORE_RELEASES_URL");
+            if (!string.IsNullOrEmpty(releasesUrl))
+            {
+                latestURL = latestURL.Replace("https://releases.example", releasesUrl);
+            }
             string filePath = Path.Combine(downloadPath, "WSM.zip");
 
             using (HttpClient client = new HttpClient())
