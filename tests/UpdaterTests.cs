@@ -18,6 +18,7 @@ public class UpdaterTests : IDisposable
     private string Site => Path.Combine(work, "site");
     private string Pool => Path.Combine(work, "apppools", "PortalCore");
     private string Channel => Path.GetFileName(work);
+    private string ChannelFolder => Path.Combine(Releases, "latest", Channel);
 
     public UpdaterTests()
     {
@@ -29,19 +30,17 @@ public class UpdaterTests : IDisposable
             File.Copy(file, Path.Combine(App, Path.GetFileName(file)));
         }
         Directory.CreateDirectory(Site);
-        Directory.CreateDirectory(Path.Combine(work, "registry"));
-        Directory.CreateDirectory(Path.Combine(work, "apppools"));
+        environment["STUB_REGISTRY_DIR"] = Directory.CreateDirectory(Path.Combine(work, "registry")).FullName;
+        environment["STUB_APPPOOLS_DIR"] = Directory.CreateDirectory(Path.GetDirectoryName(Pool)).FullName;
         File.WriteAllText(Pool, "Started");
-        environment["STUB_REGISTRY_DIR"] = Path.Combine(work, "registry");
-        environment["STUB_APPPOOLS_DIR"] = Path.Combine(work, "apppools");
     }
 
     public void Dispose()
     {
         Directory.Delete(work, true);
-        if (Directory.Exists(Path.Combine(Releases, "latest", Channel)))
+        if (Directory.Exists(ChannelFolder))
         {
-            Directory.Delete(Path.Combine(Releases, "latest", Channel), true);
+            Directory.Delete(ChannelFolder, true);
         }
     }
 
@@ -71,8 +70,8 @@ public class UpdaterTests : IDisposable
     // Serves a release of this test's own channel; efbundle.exe gets its run bit.
     private void Release(params (string Name, string Text)[] entries)
     {
-        string folder = Directory.CreateDirectory(Path.Combine(Releases, "latest", Channel)).FullName;
-        using ZipArchive zip = ZipFile.Open(Path.Combine(folder, "WSM.zip"), ZipArchiveMode.Create);
+        Directory.CreateDirectory(ChannelFolder);
+        using ZipArchive zip = ZipFile.Open(Path.Combine(ChannelFolder, "WSM.zip"), ZipArchiveMode.Create);
         foreach (var (name, text) in entries)
         {
             ZipArchiveEntry entry = zip.CreateEntry(name);
