@@ -35,7 +35,12 @@ class Program
             StartAppPool("PortalCore");
             return;
         }
-        DeployExtracted(downloadPath, wsmPath);
+        if (!DeployExtracted(downloadPath, wsmPath))
+        {
+            ErrorLog.Log("Not all files were copied: migrations skipped and app pool left stopped");
+            CleanUp(downloadPath);
+            return;
+        }
         await RunMigrations(wsmPath);
         CleanUp(downloadPath);
         StartAppPool("PortalCore");
@@ -201,8 +206,9 @@ class Program
         }
     }
 
-    static void DeployExtracted(string downloadPath, string wsmPath)
+    static bool DeployExtracted(string downloadPath, string wsmPath)
     {
+        bool copied = true;
         ErrorLog.Log($"Updating Portal Core files");
 
         // Get the source path
@@ -231,8 +237,10 @@ class Program
             catch (Exception e)
             {
                 ErrorLog.Log(e.Message);
+                copied = false;
             }
         }
+        return copied;
     }
 
     static async Task RunMigrations(string wsmPath)
@@ -281,8 +289,9 @@ class Program
             {
                 process.Start();
 
-                string output = await process.StandardOutput.ReadToEndAsync();
+                Task<string> outputTask = process.StandardOutput.ReadToEndAsync();
                 string error = await process.StandardError.ReadToEndAsync();
+                string output = await outputTask;
 
                 await process.WaitForExitAsync();
 
@@ -292,7 +301,7 @@ class Program
                 }
                 else
                 {
-                    ErrorLog.Log($"Migration error: {output}");
+                    ErrorLog.Log($"Migration error: {output}{error}");
                 }
             }
         }

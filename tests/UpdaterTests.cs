@@ -61,8 +61,12 @@ public class UpdaterTests : IDisposable
         }
         using (var process = Process.Start(info))
         {
-            process.StandardOutput.ReadToEnd();
-            Assert.True(process.WaitForExit(60000));
+            process.StandardOutput.ReadToEndAsync();
+            if (!process.WaitForExit(60000))
+            {
+                process.Kill(true);
+                Assert.Fail("The updater did not finish");
+            }
         }
         return File.ReadAllText(log).Substring(before);
     }
@@ -176,6 +180,31 @@ public class UpdaterTests : IDisposable
         Assert.Contains("Migration error: cannot reach the database", log);
         Assert.False(Directory.Exists(Path.Combine(App, "latest")));
         Assert.Equal("Started", File.ReadAllText(Pool));
+    }
+
+    [Fact]
+    public void MigrationThatWritesMuchToStandardErrorFinishes()
+    {
+        Release(("efbundle.exe", "#!/bin/sh\nhead -c 200000 /dev/zero >&2\n"));
+
+        string log = Run("-release", Channel);
+
+        Assert.Contains("Migration complete", log);
+        Assert.Equal("Started", File.ReadAllText(Pool));
+    }
+
+    [Fact]
+    public void FileThatCannotBeCopiedStopsTheUpdateBeforeMigrationsAndLeavesThePoolStopped()
+    {
+        Release(("version.txt", "new"), ("efbundle.exe", "#!/bin/sh\ntouch migrated\n"));
+        Directory.CreateDirectory(Path.Combine(Site, "version.txt"));
+
+        string log = Run("-release", Channel);
+
+        Assert.DoesNotContain("Running database migrations", log);
+        Assert.False(File.Exists(Path.Combine(Site, "migrated")));
+        Assert.False(Directory.Exists(Path.Combine(App, "latest")));
+        Assert.Equal("Stopped", File.ReadAllText(Pool));
     }
 
     [Fact]

@@ -31,7 +31,8 @@ namespace WsmUpdate
                     ErrorLog.Log("Downloading .NET 9 Hosting Bundle...");
                     using (var client = new WebClient())
                     {
-                        client.DownloadFile(downloadUrl, installerPath);
+                        client.DownloadFile(downloadUrl, installerPath + ".part");
+                        File.Move(installerPath + ".part", installerPath, true);
                     }
                     ErrorLog.Log("Download complete.");
                 }
